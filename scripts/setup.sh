@@ -27,14 +27,12 @@ if ! pg pg_ctl -D "$PGDATA" status >/dev/null 2>&1; then
         -o "-p $PGPORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
 fi
 
-psql_() { psql -h 127.0.0.1 -p "$PGPORT" -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
+psql_() { PGOPTIONS="-c client_min_messages=warning" psql -h 127.0.0.1 -p "$PGPORT" -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
 for db in infosat contanet; do
     psql_ -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$db'" | grep -q 1 \
         || psql_ -d postgres -c "CREATE DATABASE $db"
 done
 psql_ -d infosat -f "$ROOT/001_LORVAVEXMINETRASatelitesInvertXM/sql/InfoSAT_schema.sql"
 psql_ -d infosat -f "$ROOT/stubs/AccountingSystem_ESALDO.sql"
-if [ -f "$ROOT/002_LORVAVEXMINETRASatelitesConteNET/sql/ContaNET_schema.sql" ]; then
-    psql_ -d contanet -f "$ROOT/002_LORVAVEXMINETRASatelitesConteNET/sql/ContaNET_schema.sql"
-fi
+psql_ -d contanet -f "$ROOT/002_LORVAVEXMINETRASatelitesConteNET/sql/ContaNET_schema.sql"
 echo "PostgreSQL ready on 127.0.0.1:$PGPORT (databases infosat, contanet)"

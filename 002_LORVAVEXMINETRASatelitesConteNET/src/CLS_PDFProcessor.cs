@@ -37,8 +37,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
 
         #region "Variables públicas"
         /// <summary>
-        /// Only the column layout is set here. Nothing in this class adds rows, so SearchData
-        /// returns this table empty.
+        /// SearchData fills this table with a row (Id, Page, Top, Left, Width, Height) for each
+        /// result it keeps.
         /// </summary>
         private DataTable _dtSearches;
         public DataTable dtSearches
@@ -113,6 +113,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     int contador = 0;
 
                     PDFSearchResults = new List<CLS_PDFSearchResult_Info>();
+                    _dtSearches.Rows.Clear();
                     // Positions found in earlier runs on the same file name are reused, so text
                     // search only runs for values not cached yet.
                     var resultData = ResultsInfo.LoadConfig(fileName);
@@ -277,6 +278,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         Width = FieldItem.Width,
                                         ItIsValid = searchResults.Count <= 1 ? true : false
                                     });
+                                    _dtSearches.Rows.Add(Convert.ToInt32(LookUpTableRow["No"]), FieldItem.Page, FieldItem.Top, FieldItem.Left, FieldItem.Width, FieldItem.Height);
                                 }
                             }
                             contador++;
@@ -392,10 +394,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                 }
                                 else
                                 {
-                                    // Hits found here are not written to the cache, and FieldName
-                                    // stays empty. With a key field set, those hits are filtered
-                                    // out in ValidateSearches.
-                                    searchResults.AddRange(SearchText(documentProcessor, word, ""));
+                                    // Hits found here are not written to the cache.
+                                    searchResults.AddRange(SearchText(documentProcessor, word, field.Name));
                                 }
                             }
 
