@@ -78,7 +78,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 dt.Load(reader);
                 dsResult = new DataSet();
                 dsResult.Tables.Add(dt);
-                dsResult.Tables.Add(ds.Tables[1]);
+                // The detail table still belongs to the source dataset, so a copy is added.
+                dsResult.Tables.Add(ds.Tables[1].Copy());
                 // The relation is rebuilt on the copied parent table, using the column names of
                 // the source dataset's first relation. No constraints are created, so orphaned
                 // child rows are allowed.
@@ -429,7 +430,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             }
             catch (Exception ex)
             {
-                CallBack.FireEvent(new CLS_BackgroundResponseInfo() { StepCustom = "ERROR", MssgGral = "Find: " + ex.Message });
+                CallBack.FireEvent(new CLS_BackgroundResponseInfo() { StepCustom = "ERROR", MssgError = "Find: " + ex.Message });
             }
         }
 
@@ -437,8 +438,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
         {
             try
             {               
-                PDFSearchResults = new List<CLS_PDFSearchResult_Info>();
-                FindDataTable(dt, Fields, null, keyFieldName, isRow, files);
+                dtDuplicates = dt.Clone();
+                PDFSearchResults = FindDataTable(dt, Fields, null, keyFieldName, isRow, files);
 
                 DataTable dtFinal = new DataTable();
 
@@ -454,7 +455,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         message = string.Empty;
                         dtFinal = dt.Select("No in (" + string.Join(",", iResults) + ")").CopyToDataTable();
                     }
-                }              
+                }
+                CallBack.FireEvent(new CLS_BackgroundResponseInfo() { StepCustom = "FINISHEDSEARCH", TableValue = dtFinal, MssgGral = message });
             }
             catch (Exception ex)
             {
@@ -483,9 +485,10 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     ResultsInfo _results = ResultsInfo.LoadConfig(_AccountNumber);
                     TextPagesPDF = new List<string>();
 
-                    // Each page's text is cached once with a 0-based index. SearchTextByPage scans
-                    // this list instead of the document.
-                    for(int p = 0; p < DocumentProcessor.Document.Pages.Count; p++)
+                    // Each page's text is cached once, at the index of its page number (GetPageText
+                    // numbers pages from 1, so index 0 stays empty). SearchTextByPage scans this list
+                    // instead of the document.
+                    for(int p = 0; p <= DocumentProcessor.Document.Pages.Count; p++)
                         TextPagesPDF.Add(DocumentProcessor.GetPageText(p));
                     string _anterior = "";
                     List<CLS_PDFSearchResult_Info> results = new List<CLS_PDFSearchResult_Info>();
