@@ -421,6 +421,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                                 keyFieldName, isRow, filePath);
                             rowsFind += listResult.Count;
                             PDFSearchResults.AddRange(listResult);                            
+                            no++;
                         }
                     }
                 }
@@ -534,7 +535,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                 }
                                 else
                                 {
-                                    foundResults = SearchTextByPage(DocumentProcessor, word, field.Name);
+                                    foundResults = SearchTextByPage(DocumentProcessor, word, PdfTextSearchParameters, field.Name);
                                     _searched.AddRange(foundResults);
                                     _results.Results.AddRange(foundResults);
                                 }
@@ -594,7 +595,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             }
         }
 
-        private List<CLS_PDFSearchResult_Info> SearchTextByPage(PdfDocumentProcessor documentProcessor, string text, string FieldName = "")
+        private List<CLS_PDFSearchResult_Info> SearchTextByPage(PdfDocumentProcessor documentProcessor, string text, PdfTextSearchParameters textSearchParameters, string FieldName = "")
         {
             try
             {
@@ -618,15 +619,15 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         try
                         {
                             string TextPDF = TextPagesPDF[p];
-                            int indexQ = 0;
+                            int indexQ = -text.Length;
                             do
                             {
                                 // After a match, the next search starts past the matched text, so
                                 // the loop advances through the page. It ends once IndexOf returns
-                                // 0 or -1.
-                                indexQ = indexQ > 0 ? indexQ + text.Length : indexQ;
+                                // -1, and an empty text matches no page.
+                                indexQ = indexQ + text.Length;
                                 indexQ = TextPDF.IndexOf(text, indexQ, TextPDF.Length - indexQ, StringComparison.InvariantCultureIgnoreCase);
-                                if (indexQ > 0)
+                                if (indexQ >= 0 && text.Length > 0)
                                 {
                                     if(PageAnterior != p)
                                     {
@@ -638,7 +639,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         PageWithText.Add(p);
                                     }
                                 }
-                            } while (indexQ > 0);
+                            } while (indexQ >= 0 && text.Length > 0);
                             indexQ = 0;
                         }
                         catch (Exception ex)
@@ -655,9 +656,9 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     do
                     {
                         // Successive FindText calls on the same processor continue from the
-                        // previous match. The loop collects every occurrence until the status is
-                        // no longer Found.
-                        _results = DocumentProcessorTemp.FindText(text);
+                        // previous match. The loop collects every whole-word occurrence until the
+                        // status is no longer Found.
+                        _results = DocumentProcessorTemp.FindText(text, textSearchParameters);
                         if (_results.Status == PdfTextSearchStatus.Found)
                         {
                             PDFSearchResultsPage.Add(new CLS_PDFSearchResult_Info()
@@ -1288,9 +1289,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         try
                         {
                             CLS_MarkingConfiguration_Info utilityConfig = ConfigMarkPDF.Find(x => x.Id == (item.Id));
-                            // The template's X position overrides the mark configuration and is
-                            // used by the PDF-position placement.
-                            utilityConfig.Mark.LeftPositionPDF = PositionX;
                             if (results != null && results.Count > 0)
                             {
                                 // "heightF" holds Top, the baseline of the found text in PDF
@@ -1308,7 +1306,12 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                     if (utilityConfig.Row != null && ( utilityConfig.Row.BackgroundColor != 0 || utilityConfig.Row.ColorLine != 0) )
                                         DrawRow(graphics, page, utilityConfig.Row, leftF, heightF, widthF, heightR);                                    
                                     if (utilityConfig.Mark != null)
+                                    {
+                                        // The template's X position overrides the mark configuration
+                                        // and is used by the PDF-position placement.
+                                        utilityConfig.Mark.LeftPositionPDF = PositionX;
                                         DrawString(graphics, page, utilityConfig.Mark, utilityConfig.Text, leftF, heightF, widthF, heightR);
+                                    }
                                     // Drawing at 72 DPI makes graphics units equal to PDF points,
                                     // matching the search coordinates.
                                     graphics.AddToPageForeground(page, 72, 72);
@@ -1428,10 +1431,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     default:
                         break;
                 }
-                SolidBrush brs = new SolidBrush(Color.FromArgb(MarkStyle.TextColor));
-                Graphics.DrawString(Text, sFont, brs, point);
-                // The background is filled after the text, over the mark's measured box. It uses
-                // the same translucency rule as the row highlight.
+                // The background is filled first, under the mark's measured box. It uses the same
+                // translucency rule as the row highlight.
                 if (MarkStyle.BackgroundColor != 0)
                 {
                     SolidBrush brsFill = new SolidBrush(Color.FromArgb(MarkStyle.BackgroundColor));
@@ -1441,6 +1442,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     RectangleF r = new RectangleF(point, size);
                     Graphics.FillRectangle(brsFill, r);
                 }
+                SolidBrush brs = new SolidBrush(Color.FromArgb(MarkStyle.TextColor));
+                Graphics.DrawString(Text, sFont, brs, point);
             }
             catch (Exception ex)
             {

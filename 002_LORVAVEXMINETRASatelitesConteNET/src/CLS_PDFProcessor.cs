@@ -141,7 +141,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                 // and later runs reuse them.
                                 if (searchlight == null || searchlight.Count <= 0)
                                 {
-                                    var dd = SearchText(documentProcessor, word, "");
+                                    var dd = SearchText(documentProcessor, word, textSearchParameters, "");
 
                                     foreach (var data in dd)
                                     {
@@ -290,9 +290,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         }
                     }
 
-                    // The ordered sequence returned by OrderBy is discarded, so the list stays in
-                    // insertion order.
-                    PDFSearchResults.OrderBy(x => new { x.Page, x.Top });
+                    PDFSearchResults = PDFSearchResults.OrderBy(x => x.Page).ThenBy(x => x.Top).ToList();
                     ResultsInfo.SaveConfig(resultData, fileName);
                 }
 
@@ -309,7 +307,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
         /// until the status is no longer Found. Only the first rectangle of a hit is kept, so a
         /// value that wraps across lines is recorded by its first part.
         /// </summary>
-        private List<Result> SearchText(PdfDocumentProcessor documentProcessor, string text, string FieldName = "")
+        private List<Result> SearchText(PdfDocumentProcessor documentProcessor, string text, PdfTextSearchParameters textSearchParameters, string FieldName = "")
         {
             try
             {
@@ -318,9 +316,9 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
 
                 do
                 {
-                    // The search options built by the caller are never passed here, so FindText
-                    // runs with its default options.
-                    textSearchResults = documentProcessor.FindText(text);
+                    // The caller's options ask for whole words, so a value inside a longer number
+                    // or word is no hit.
+                    textSearchResults = documentProcessor.FindText(text, textSearchParameters);
                     if (textSearchResults.Status == PdfTextSearchStatus.Found)
                     {
                         searchResults.Add(new Result
@@ -394,8 +392,11 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                 }
                                 else
                                 {
-                                    // Hits found here are not written to the cache.
-                                    searchResults.AddRange(SearchText(documentProcessor, word, field.Name));
+                                    // New hits are added to the cache, which is saved after the loop.
+                                    var dd = SearchText(documentProcessor, word, textSearchParameters, field.Name);
+                                    foreach (var data in dd)
+                                        resultData.Results.Add(new CLS_PDFSearchResult_Info { Id = 0, Page = data.Page, Value = data.Value, Top = data.Top, Left = data.Left, Width = data.Width, Height = data.Height, ItIsValid = true });
+                                    searchResults.AddRange(dd);
                                 }
                             }
 
@@ -740,11 +741,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         break;
                 }
 
-                var brushTextColor = new SolidBrush(Color.FromArgb(MarkStyle.TextColor));
-                Graphics.DrawString(Text, drawFont, brushTextColor, StringPoint);
-
-                // The background is drawn after the text, over it; the 120 alpha keeps the text
-                // visible through colored backgrounds.
+                // The background is drawn first, under the text; the 120 alpha keeps the page's
+                // text visible through colored backgrounds.
                 if (MarkStyle.BackgroundColor != 0)
                 {
                     var brushBackColor = new SolidBrush(Color.FromArgb(MarkStyle.BackgroundColor));
@@ -756,6 +754,9 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     RectangleF positionRec = new RectangleF(StringPoint, textSize);
                     Graphics.FillRectangle(brushBackColor, positionRec);
                 }
+
+                var brushTextColor = new SolidBrush(Color.FromArgb(MarkStyle.TextColor));
+                Graphics.DrawString(Text, drawFont, brushTextColor, StringPoint);
             }
             catch (Exception e)
             {

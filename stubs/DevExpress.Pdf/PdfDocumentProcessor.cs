@@ -117,6 +117,16 @@ namespace DevExpress.Pdf
         /// </summary>
         public PdfTextSearchResults FindText(string text)
         {
+            return FindText(text, new PdfTextSearchParameters());
+        }
+
+        /// <summary>
+        /// As FindText(text), case-sensitive on request. With WholeWords a hit is no part of a
+        /// longer word or number: the characters beside it are no letters, digits, commas or dots.
+        /// </summary>
+        public PdfTextSearchResults FindText(string text, PdfTextSearchParameters parameters)
+        {
+            StringComparison comparison = parameters.CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             if (text != _searchText)
             {
                 _searchText = text;
@@ -126,9 +136,11 @@ namespace DevExpress.Pdf
                 {
                     foreach (TextLine line in Lines(page))
                     {
-                        for (int index = line.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase); index >= 0 && text.Length > 0;
-                             index = line.Text.IndexOf(text, index + text.Length, StringComparison.OrdinalIgnoreCase))
+                        for (int index = line.Text.IndexOf(text, comparison); index >= 0 && text.Length > 0;
+                             index = line.Text.IndexOf(text, index + text.Length, comparison))
                         {
+                            if (parameters.WholeWords && (InWord(line.Text, index - 1) || InWord(line.Text, index + text.Length)))
+                                continue;
                             List<Letter> letters = line.Letters.GetRange(index, text.Length).Where(l => l != null).ToList();
                             double left = letters.First().StartBaseLine.X;
                             _hits.Add(new PdfTextSearchResults
@@ -145,6 +157,11 @@ namespace DevExpress.Pdf
                 return _hits[_nextHit++];
             _searchText = null;
             return new PdfTextSearchResults { Status = _hits.Count == 0 ? PdfTextSearchStatus.NotFound : PdfTextSearchStatus.Finished };
+        }
+
+        private static bool InWord(string text, int index)
+        {
+            return index >= 0 && index < text.Length && (char.IsLetterOrDigit(text[index]) || text[index] == ',' || text[index] == '.');
         }
 
         /// <summary>

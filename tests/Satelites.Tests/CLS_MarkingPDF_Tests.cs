@@ -253,6 +253,17 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
             Assert.Equal(new[] { "2" }, Column(marking.dtDuplicates, "No"));
         }
 
+        [Fact]
+        public void AnAmountInsideALongerAmountIsNotFound()
+        {
+            string file = Write(new[] { Row("05/03/2023", "1,500.00") });
+            marking.Fields = marking.TemplatesPDFInfo.Templates[0].Fields;
+
+            marking.FindDataTable(file, "0123456", marking.ConvertData(Movements(false, "2023-03-05", 500m)));
+
+            Assert.Empty(marking.PDFSearchResults);
+        }
+
         /// <summary>Three movements in March's statement and one in April's, found by Find.</summary>
         private DataTable FindInTwoStatements()
         {
@@ -314,6 +325,23 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
 
             Assert.Equal("FINISHED", events.Last().StepCustom);
             Assert.Contains("X4", Pages(output).Single());
+            Assert.True(TextOverFills(output, 1));
+        }
+
+        [Fact]
+        public void AStyleWithOnlyARowStyleMarksTheRow()
+        {
+            string file = Register(3, Write(new[] { Row("05/03/2023", "1,500.00") }));
+            DataTable dtReport = Configure(Movements(false, "2023-03-05", 1500m));
+            marking.Find(dtReport);
+            List<CLS_MarkingConfiguration_Info> configs = Configs(dtReport);
+            configs.ForEach(c => c.Mark = null);
+            string output = Path.Combine(Folder, Guid.NewGuid().ToString("N") + ".pdf");
+
+            marking.MarkPDF(file, output, configs, 20);
+
+            Assert.Equal("FINISHED", events.Last().StepCustom);
+            Assert.False(TextOverFills(output, 1));
         }
 
         [Fact]

@@ -35,6 +35,15 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
+        public void AValueInsideALongerNumberIsNoHit()
+        {
+            string file = Write(new[] { Row("05/03/2023", "1,500.00"), Row("06/03/2023", "500.00") });
+            processor.SearchData(processor.CallBack, Movements(true, "2023-03-06", 500m), Fields().GetRange(1, 1), "Importe", false, file);
+
+            Assert.True(processor.PDFSearchResults.Single().ItIsValid);
+        }
+
+        [Fact]
         public void SecondSearchOfTheSameFileReusesTheCachedPositions()
         {
             string file = Write(new[] { Row("05/03/2023", "1,500.00") });
@@ -57,6 +66,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
             processor.FindDataTable(Movements(true, "2023-03-03", 30m, "2023-03-01", 10m, "2023-03-02", 20m), Fields(), "Importe", false, file);
 
             Assert.Equal(new[] { 3, 1, 2 }, processor.PDFSearchResults.OrderBy(r => r.Id).Select(r => r.Order));
+            Assert.Equal(6, ResultsInfo.LoadConfig(Path.GetFileNameWithoutExtension(file)).Results.Count);
         }
 
         [Fact]
@@ -111,6 +121,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
             Assert.Contains("pagina 2", pages[0]);
             Assert.Contains("M1", pages[0]);
             Assert.Contains("M2", pages[1]);
+            Assert.True(TextOverFills(output, 2));
             Assert.Equal(output, events.Last(e => e.StepCustom == "FINISHED").StrValue);
         }
 

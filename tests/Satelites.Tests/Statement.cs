@@ -79,6 +79,16 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
             return callBack;
         }
 
+        /// <summary>Whether a page's last text is drawn after its last filled rectangle, so that no fill covers it.</summary>
+        public static bool TextOverFills(string path, int page)
+        {
+            using (UglyToad.PdfPig.PdfDocument document = UglyToad.PdfPig.PdfDocument.Open(path))
+            {
+                List<string> operators = document.GetPage(page).Operations.Select(o => o.Operator).ToList();
+                return operators.LastIndexOf("re") < operators.LastIndexOf("BT");
+            }
+        }
+
         /// <summary>The text of each page of a PDF.</summary>
         public static List<string> Pages(string path)
         {
