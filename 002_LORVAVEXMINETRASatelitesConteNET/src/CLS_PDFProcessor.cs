@@ -134,16 +134,16 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                 string word = GetFormat(Convert.ToString(LookUpTableRow[FieldItem.Name]), FieldItem.Format, FieldItem.Type);
                                 // A cache hit requires exact, case-sensitive string equality, even
                                 // though the PDF text search itself ignores case.
-                                var searchlight = resultData.Results.FindAll(x => x.Value == Convert.ToString(word));
+                                var cachedResults = resultData.Results.FindAll(x => x.Value == word);
 
                                 // Only values that are not yet cached hit the PDF. New hits are
                                 // added to the cache, which is saved after the loop, so later rows
                                 // and later runs reuse them.
-                                if (searchlight == null || searchlight.Count <= 0)
+                                if (cachedResults == null || cachedResults.Count <= 0)
                                 {
-                                    var dd = SearchText(documentProcessor, word, textSearchParameters, "");
+                                    var newResults = SearchText(documentProcessor, word, textSearchParameters, "");
 
-                                    foreach (var data in dd)
+                                    foreach (var data in newResults)
                                     {
                                         data.FieldName = FieldItem.Name;
                                         // Cache entries store the value but not the field name.
@@ -152,11 +152,11 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         // an entry is read back.
                                         resultData.Results.Add(new CLS_PDFSearchResult_Info { Id = 0, Page = data.Page, Value = data.Value, Top = data.Top, Left = data.Left, Width = data.Width, Height = data.Height, ItIsValid = true });
                                     }
-                                    searchResults.AddRange(dd);
+                                    searchResults.AddRange(newResults);
                                 }
                                 else
                                 {
-                                    foreach (var data in searchlight)
+                                    foreach (var data in cachedResults)
                                     {
                                         searchResults.Add(new Result
                                         {
@@ -189,7 +189,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                             List<Result> finalResults = new List<Result>();
                             if (validItems != null && validItems.Count > 0)
                             {
-                                foreach (var item in validItems) { finalResults.AddRange(searchResults.Select(x => x).Where(g => g.Top == item.Top && g.Page == item.Page).ToList()); }
+                                foreach (var item in validItems) { finalResults.AddRange(searchResults.Where(g => g.Top == item.Top && g.Page == item.Page).ToList()); }
                                 searchResults = finalResults;
 
                                 // Both an empty key field and "Solo Fila" mean matching by row
@@ -199,8 +199,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                     if (searchResults.Count > 1)
                                     {
                                         List<Result> searchResultsNew = new List<Result>(); //Resultados nuevos
-                                        Result result_ = null;
-
                                         foreach (Result result in searchResults)
                                         {
                                             // Reads the text across the hit's box, widened by 2
@@ -214,7 +212,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
 
                                             if (val.Length == result.Value.Length)
                                             {
-                                                result_ = result;
                                                 searchResultsNew.Add(result);
                                             }
                                         }
@@ -242,8 +239,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                     searchResults = searchResults.FindAll(x => x.FieldName == keyFieldName);
 
                                     List<Result> searchResultsNew = new List<Result>(); //Resultados nuevos
-                                    Result result_ = null;
-
                                     foreach (Result result in searchResults)
                                     {
                                         var pos1 = new PdfDocumentPosition(result.Page, new PdfPoint(result.Left - 2, result.Top - result.Height));
@@ -256,7 +251,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         val = val.Replace("\n", "").Replace("\r", "").Replace("-", "").Replace(",", "").Replace(".", "");
                                         if (val.Length == result.Value.Replace(",", "").Replace(".", "").Length)
                                         {
-                                            result_ = result;
                                             searchResultsNew.Add(result);
                                         }
                                     }
@@ -276,7 +270,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         Left = FieldItem.Left,
                                         Height = FieldItem.Height,
                                         Width = FieldItem.Width,
-                                        ItIsValid = searchResults.Count <= 1 ? true : false
+                                        ItIsValid = searchResults.Count <= 1
                                     });
                                     _dtSearches.Rows.Add(Convert.ToInt32(LookUpTableRow["No"]), FieldItem.Page, FieldItem.Top, FieldItem.Left, FieldItem.Width, FieldItem.Height);
                                 }
@@ -373,10 +367,10 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                             {
                                 string word = GetFormat(Convert.ToString(row[field.Name]), field.Format, field.Type);
 
-                                var searchlight = resultData.Results.FindAll(x => x.Value == Convert.ToString(word));
-                                if (searchlight != null && searchlight.Count > 0)
+                                var cachedResults = resultData.Results.FindAll(x => x.Value == word);
+                                if (cachedResults != null && cachedResults.Count > 0)
                                 {
-                                    foreach (var search in searchlight)
+                                    foreach (var search in cachedResults)
                                     {
                                         searchResults.Add(new Result
                                         {
@@ -393,10 +387,10 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                 else
                                 {
                                     // New hits are added to the cache, which is saved after the loop.
-                                    var dd = SearchText(documentProcessor, word, textSearchParameters, field.Name);
-                                    foreach (var data in dd)
+                                    var newResults = SearchText(documentProcessor, word, textSearchParameters, field.Name);
+                                    foreach (var data in newResults)
                                         resultData.Results.Add(new CLS_PDFSearchResult_Info { Id = 0, Page = data.Page, Value = data.Value, Top = data.Top, Left = data.Left, Width = data.Width, Height = data.Height, ItIsValid = true });
-                                    searchResults.AddRange(dd);
+                                    searchResults.AddRange(newResults);
                                 }
                             }
 
@@ -414,7 +408,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         Left = FieldItem.Left,
                                         Height = FieldItem.Height,
                                         Width = FieldItem.Width,
-                                        ItIsValid = searchResults.Count <= 1 ? true : false
+                                        ItIsValid = searchResults.Count <= 1
                                     });
                                 }
                             }
@@ -460,7 +454,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 List<Result> finalResults = new List<Result>();
                 if (validItems != null && validItems.Count > 0)
                 {
-                    foreach (var item in validItems) { finalResults.AddRange(results.Select(x => x).Where(g => g.Top == item.Top && g.Page == item.Page).ToList()); }
+                    foreach (var item in validItems) { finalResults.AddRange(results.Where(g => g.Top == item.Top && g.Page == item.Page).ToList()); }
                     results = finalResults;
 
                     if (!string.IsNullOrWhiteSpace(keyFieldName) && keyFieldName != "Solo Fila")
@@ -469,7 +463,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     }
 
                     if (results.Count > 1)
-                        results = this.EvaluateSearches(documentProcessor, results, string.IsNullOrWhiteSpace(keyFieldName) || keyFieldName == "Solo Fila" ? true : false);
+                        results = this.EvaluateSearches(documentProcessor, results, string.IsNullOrWhiteSpace(keyFieldName) || keyFieldName == "Solo Fila");
 
                     return results;
                 }
@@ -548,8 +542,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     int contador = 1;
                     for (int page = pageMin; page <= pageMax; page++)
                     {
-                        // This value is not used; the loop below repeats the same query.
-                        var pageResults = results.FindAll(x => x.Page == page).OrderByDescending(g => g.Top);
                         foreach (var it in results.FindAll(x => x.Page == page).OrderByDescending(g => g.Top))
                         {
                             it.Order = contador;
@@ -575,9 +567,9 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             {
                 CallBack.FireEvent(new CLS_BackgroundResponseInfo { StepCustom = "SHOWSPLASH", MssgGral = "Por favor, espere un momento", MssgDet = "Obteniendo información" });
 
-                using (PdfDocumentProcessor pdfDocument1 = new PdfDocumentProcessor())
+                using (PdfDocumentProcessor pdfDocument = new PdfDocumentProcessor())
                 {
-                    pdfDocument1.LoadDocument(FilePath);
+                    pdfDocument.LoadDocument(FilePath);
                     var contador = 1;
                     List<CLS_PDFSearchResult_Info> validResults = PDFSearchResults.FindAll(x => x.ItIsValid);
 
@@ -589,19 +581,17 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
 
                             if (validResults != null && validResults.Count > 0)
                             {
-                                // The round trip through a string goes through the current
-                                // culture, which must parse its own decimal format back.
-                                float positionY = float.Parse(item.Top.ToString());
-                                float positionX = float.Parse(item.Left.ToString());
-                                float width = float.Parse(item.Width.ToString());
-                                float height = float.Parse(item.Height.ToString());
+                                float positionY = (float)item.Top;
+                                float positionX = (float)item.Left;
+                                float width = (float)item.Width;
+                                float height = (float)item.Height;
                                 // Page numbers in results are 1-based, while the Pages collection
                                 // is 0-based.
-                                PdfPage page = pdfDocument1.Document.Pages[item.Page - 1];
+                                PdfPage page = pdfDocument.Document.Pages[item.Page - 1];
 
                                 CallBack.FireEvent(new CLS_BackgroundResponseInfo { StepCustom = "SHOWSPLASH", MssgGral = "Por favor, espere un momento", MssgDet = $"Buscando {contador} de {validResults.Count}" });
 
-                                using (PdfGraphics graphics = pdfDocument1.CreateGraphics())
+                                using (PdfGraphics graphics = pdfDocument.CreateGraphics())
                                 {
                                     if (ConfigMarkItem.Row != null && (ConfigMarkItem.Row.BackgroundColor != 0 || ConfigMarkItem.Row.ColorLine != 0))
                                         DrawRow(graphics, page, ConfigMarkItem.Row, positionX, positionY, width, height);
@@ -621,18 +611,18 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         contador++;
                     }
 
-                    int myworkerSupplierMinPage = PDFSearchResults.FindAll(x => x.ItIsValid).Min(m => m.Page);
-                    int myworkerSupplierMaxPage = PDFSearchResults.FindAll(x => x.ItIsValid).Max(m => m.Page);
+                    int minPage = PDFSearchResults.FindAll(x => x.ItIsValid).Min(m => m.Page);
+                    int maxPage = PDFSearchResults.FindAll(x => x.ItIsValid).Max(m => m.Page);
 
                     // Pages are deleted from the last one down, so lower indexes stay put while
                     // deleting. For example, with 10 pages and marks on pages 3 to 5, pages 10 to
                     // 6, 2 and 1 are removed.
-                    for (var i = pdfDocument1.Document.Pages.Count; i > 0; i--)
+                    for (var i = pdfDocument.Document.Pages.Count; i > 0; i--)
                     {
-                        if (i < myworkerSupplierMinPage || i > myworkerSupplierMaxPage) pdfDocument1.DeletePage(i);
+                        if (i < minPage || i > maxPage) pdfDocument.DeletePage(i);
                     }
-                    pdfDocument1.SaveDocument(PathDestinationFile);
-                    pdfDocument1.CloseDocument();
+                    pdfDocument.SaveDocument(PathDestinationFile);
+                    pdfDocument.CloseDocument();
                 }
 
                 CallBack.FireEvent(new CLS_BackgroundResponseInfo
@@ -660,7 +650,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             {
                 RectangleF positionRec = new RectangleF();
 
-                double Width_ = Page.CropBox.Width - (100);
+                double rowWidth = Page.CropBox.Width - 100;
 
                 if (RowStyle.BackgroundColor != 0)
                 {
@@ -670,8 +660,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     if (RowStyle.BackgroundColor != Color.Transparent.ToArgb() && RowStyle.BackgroundColor != Color.White.ToArgb())
                         brushBackColor = new SolidBrush(Color.FromArgb(120, Color.FromArgb(RowStyle.BackgroundColor)));
 
-                    positionRec = new RectangleF(new PointF((float)50, (float)Page.CropBox.Height - (float)PositionY),
-                                                 new SizeF((float)Width_, Height));
+                    positionRec = new RectangleF(new PointF(50, (float)Page.CropBox.Height - PositionY),
+                                                 new SizeF((float)rowWidth, Height));
                     Graphics.FillRectangle(brushBackColor, positionRec);
                 }
 
@@ -682,8 +672,8 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         // Moving down by one text height puts the 1-unit line under the baseline
                         // of the text box.
                         PositionY -= Height;
-                        positionRec = new RectangleF(new PointF((float)50, (float)Page.CropBox.Height - (float)PositionY),
-                                                     new SizeF((float)Width_, 1));
+                        positionRec = new RectangleF(new PointF(50, (float)Page.CropBox.Height - PositionY),
+                                                     new SizeF((float)rowWidth, 1));
                         Graphics.FillRectangle(brushTextColor, positionRec);
                         break;
                     default:
@@ -735,7 +725,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     case CLS_PDFUtility.Posicion.PosicionPDF:
                         // Only the horizontal position comes from the configuration; the vertical
                         // one still follows the hit.
-                        StringPoint = new PointF((float)MarkStyle.LeftPositionPDF, (float)Page.CropBox.Height - PositionY);
+                        StringPoint = new PointF(MarkStyle.LeftPositionPDF, (float)Page.CropBox.Height - PositionY);
                         break;
                     default:
                         break;
@@ -796,10 +786,10 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
 
                             if (searchResults != null && searchResults.Count > 0)
                             {
-                                float positionY = float.Parse(searchResults[0].Top.ToString());
-                                float positionX = float.Parse(searchResults[0].Left.ToString());
-                                float width = float.Parse(searchResults[0].Width.ToString());
-                                float height = float.Parse(searchResults[0].Height.ToString());
+                                float positionY = (float)searchResults[0].Top;
+                                float positionX = (float)searchResults[0].Left;
+                                float width = (float)searchResults[0].Width;
+                                float height = (float)searchResults[0].Height;
                                 float textWidth = 0;
                                 RectangleF positionRec = new RectangleF();
                                 PdfPage page = pdfDocument.Document.Pages[searchResults[0].Page - 1];
@@ -815,7 +805,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                     if (whereToLook == PDFBrandPlace.Fila)
                                     {
                                         positionX = 50;
-                                        width = (float)page.CropBox.Width - (100);
+                                        width = (float)page.CropBox.Width - 100;
                                         // Label width stays 0 unless marking by row, so labels on
                                         // single hits get a zero-width layout box.
                                         textWidth = 100;
@@ -834,7 +824,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         {
                                             case Posicion.Arriba:
                                                 var heightPos = positionY + height;
-                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - (float)heightPos), new SizeF(textWidth, height));
+                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - heightPos), new SizeF(textWidth, height));
                                                 break;
                                             case Posicion.Izquierda:
                                                 // The label box is shifted left by the hit's width,
@@ -866,16 +856,16 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                         {
                                             case PDFTypeMark.Subrayado:
                                                 positionY -= height;
-                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - (float)positionY), new SizeF(width, 1));
+                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - positionY), new SizeF(width, 1));
                                                 break;
                                             case PDFTypeMark.Resaltar:
-                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - (float)positionY), new SizeF(width, height));
+                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - positionY), new SizeF(width, height));
                                                 break;
                                             case PDFTypeMark.Tachado:
                                                 // Moving down by half the height puts the 2-unit
                                                 // strike line through the middle of the text.
                                                 positionY -= (height / 2);
-                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - (float)positionY), new SizeF(width, 2));
+                                                positionRec = new RectangleF(new PointF(positionX, (float)page.CropBox.Height - positionY), new SizeF(width, 2));
                                                 break;
                                             default:
                                                 break;
