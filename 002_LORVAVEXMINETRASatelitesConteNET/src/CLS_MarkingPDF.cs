@@ -49,7 +49,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 // reloaded into the widened schema.
                 DataTableReader reader = ds.Tables[0].CreateDataReader();
                 DataTable dt = ds.Tables[0].Clone();
-                DataColumnCollection dtCollection = dt.Columns;
                 DataSet dsResult;
                 DataColumn tmpColumn = new DataColumn();
                 // "No" auto-increments from 1 in load order and is unique. Later code treats No -
@@ -60,18 +59,17 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 tmpColumn.AutoIncrementStep = 1;
                 tmpColumn.DataType = typeof(int);
                 tmpColumn.Unique = true;
-                dtCollection.Add(tmpColumn);
+                dt.Columns.Add(tmpColumn);
                 dt.Columns["No"].SetOrdinal(0);
                 // An existing "Marca" column is kept so the source marks survive the reload.
                 if (dt.Columns.IndexOf("Marca") < 0)
                     dt.Columns.Add("Marca", typeof(string));
-                dtCollection = dt.Columns;
                 tmpColumn = new DataColumn();
                 tmpColumn.ColumnName = "Encontrado";
                 tmpColumn.DataType = typeof(bool);
                 // Every loaded row starts as not found, because Load does not supply this column.
                 tmpColumn.DefaultValue = false;
-                dtCollection.Add(tmpColumn);
+                dt.Columns.Add(tmpColumn);
                 dt.Columns.Add("OrdenDeBusqueda", typeof(int));
                 dt.Columns.Add("Pagina", typeof(int));
                 dt.Columns.Add("MarcaEnPDF", typeof(string));
@@ -101,15 +99,13 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             {
                 DataTableReader reader = dt.CreateDataReader();
                 DataTable dtResult = dt.Clone();
-                DataColumnCollection dtCollection = dtResult.Columns;
                 DataColumn tmpColumn = new DataColumn();
                 // "Seleccion" defaults to false, so no movement is searched until the user selects
                 // it.
                 tmpColumn.ColumnName = "Seleccion";
                 tmpColumn.DefaultValue = false;
                 tmpColumn.DataType = typeof(bool);
-                dtCollection.Add(tmpColumn);
-                dtCollection = dtResult.Columns;
+                dtResult.Columns.Add(tmpColumn);
                 tmpColumn = new DataColumn();
                 tmpColumn.ColumnName = "No";
                 tmpColumn.AutoIncrement = true;
@@ -117,19 +113,18 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 tmpColumn.AutoIncrementStep = 1;
                 tmpColumn.DataType = typeof(int);
                 tmpColumn.Unique = true;
-                dtCollection.Add(tmpColumn);
+                dtResult.Columns.Add(tmpColumn);
                 // Ordinals are set after both columns exist, which places Seleccion first and No
                 // second.
                 dtResult.Columns["Seleccion"].SetOrdinal(0);
                 dtResult.Columns["No"].SetOrdinal(1);
                 if (dtResult.Columns.IndexOf("Marca") < 0)
                     dtResult.Columns.Add("Marca", typeof(string));
-                dtCollection = dtResult.Columns;
                 tmpColumn = new DataColumn();
                 tmpColumn.ColumnName = "Encontrado";
                 tmpColumn.DataType = typeof(bool);
                 tmpColumn.DefaultValue = false;
-                dtCollection.Add(tmpColumn);
+                dtResult.Columns.Add(tmpColumn);
                 dtResult.Columns.Add("OrdenDeBusqueda", typeof(int));
                 dtResult.Columns.Add("Pagina", typeof(int));
                 dtResult.Columns.Add("MarcaEnPDF", typeof(string));
@@ -470,20 +465,20 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             try
             {
                 CallBack.FireEvent(new CLS_BackgroundResponseInfo() { StepCustom = "SHOWSPLASH", MssgDet = "Obteniendo información" });
-                // The account key is the file name with ".pdf" or ".PDF" removed. For example,
+                // The cache key is the file name with ".pdf" or ".PDF" removed. For example,
                 // "0123456.pdf" gives "0123456".
-                string _AccountNumber = new FileInfo(filePath).Name.Replace(".pdf", "").Replace(".PDF", "");
+                string fileName = new FileInfo(filePath).Name.Replace(".pdf", "").Replace(".PDF", "");
                 List<CLS_PDFSearchResult_Info> _PDFSearchResults = new List<CLS_PDFSearchResult_Info>();
                 using (PdfDocumentProcessor DocumentProcessor = new PdfDocumentProcessor())
                 {
-                    PdfTextSearchParameters PdfTextSearchParameters = new PdfTextSearchParameters();
-                    PdfTextSearchParameters.CaseSensitive = false;
-                    PdfTextSearchParameters.WholeWords = true;
+                    PdfTextSearchParameters textSearchParameters = new PdfTextSearchParameters();
+                    textSearchParameters.CaseSensitive = false;
+                    textSearchParameters.WholeWords = true;
                     DocumentProcessor.LoadDocument(filePath);
                     int NoRow = 0;
                     // The cache is keyed by the statement file name, so every search against the
                     // same file shares it across runs.
-                    ResultsInfo _results = ResultsInfo.LoadConfig(_AccountNumber);
+                    ResultsInfo _results = ResultsInfo.LoadConfig(fileName);
                     TextPagesPDF = new List<string>();
 
                     // Each page's text is cached once, at the index of its page number (GetPageText
@@ -492,7 +487,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     for(int p = 0; p <= DocumentProcessor.Document.Pages.Count; p++)
                         TextPagesPDF.Add(DocumentProcessor.GetPageText(p));
                     string _anterior = "";
-                    List<CLS_PDFSearchResult_Info> results = new List<CLS_PDFSearchResult_Info>();
                     foreach (DataRow irow in LookUpTable.Rows)
                     {
                         try
@@ -528,14 +522,14 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                 // without searching the PDF again. New hits are added to the cache
                                 // and saved at the end. The match is by exact Value, so the field
                                 // name on a cached hit is whatever was stored first.
-                                List<CLS_PDFSearchResult_Info> foundResults = _results.Results.FindAll(x => x.Value == Convert.ToString(word));
+                                List<CLS_PDFSearchResult_Info> foundResults = _results.Results.FindAll(x => x.Value == word);
                                 if (foundResults != null && foundResults.Count > 0)
                                 {
                                     _searched.AddRange(foundResults);
                                 }
                                 else
                                 {
-                                    foundResults = SearchTextByPage(DocumentProcessor, word, PdfTextSearchParameters, field.Name);
+                                    foundResults = SearchTextByPage(DocumentProcessor, word, textSearchParameters, field.Name);
                                     _searched.AddRange(foundResults);
                                     _results.Results.AddRange(foundResults);
                                 }
@@ -584,7 +578,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     ResultsInfo.SaveConfig(new ResultsInfo()
                     {
                         Results = _results.Results                      
-                    }, _AccountNumber);
+                    }, fileName);
                     DocumentProcessor.CloseDocument();
                 }
                 return _PDFSearchResults;
@@ -608,7 +602,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 if (File.Exists(TempPDFPath))
                     File.Delete(TempPDFPath);
                 List<int> PageWithText = new List<int>();
-                List<CLS_PDFSearchResult_Info> results = new List<CLS_PDFSearchResult_Info>();
                 List<CLS_PDFSearchResult_Info> PDFSearchResultsPage;
                 using (PdfDocumentProcessor DocumentProcessorTemp = new PdfDocumentProcessor())
                 {
@@ -735,7 +728,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     {
                         for (int i = 0; i < word.Rectangles.Count; i++)
                         {
-                            int idx = word.PageNumber;
                             DevExpress.Pdf.PdfOrientedRectangle fr = word.Rectangles[i];
                             wordsWithCoordinates.Add(new Tuple<string, DevExpress.Pdf.PdfOrientedRectangle>(word.Segments[i].Text, fr));
                         }
@@ -864,7 +856,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                                 // All pages are measured against the crop box of the
                                                 // first page, so this assumes every page has the
                                                 // same height.
-                                                double PageHeight = documentProcessor.Document.Pages[0].CropBox.Height / 2;
                                                 // A match is kept when the previous hit is within
                                                 // 100 points of the bottom of one page and this hit
                                                 // is within 150 points of the top of the next page,
@@ -889,7 +880,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 {
                     foreach (Tuple<double, int> item in Rows)
                     {
-                        listFilter.AddRange(results.Select(x => x).Where(g => g.Top == item.Item1 && g.Page == item.Item2).ToList());
+                        listFilter.AddRange(results.Where(g => g.Top == item.Item1 && g.Page == item.Item2).ToList());
                     }
 
                     results = listFilter;
@@ -912,25 +903,25 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 throw new Exception("ValidateSearches: " + ex.Message);
             }
         }       
-        private List<CLS_PDFSearchResult_Info> SortResults(List<CLS_PDFSearchResult_Info> PDFSearchResultInfp)
+        private List<CLS_PDFSearchResult_Info> SortResults(List<CLS_PDFSearchResult_Info> PDFSearchResultInfo)
         {
             try
             {
                 // Ordering by page, then Top, only fixes the minimum and maximum pages. The loop
                 // below rebuilds the order top-down within each page.
-                List<CLS_PDFSearchResult_Info> results = PDFSearchResultInfp.OrderBy(l => l.Page).ThenBy(l => l.Top).ToList();
+                List<CLS_PDFSearchResult_Info> results = PDFSearchResultInfo.OrderBy(l => l.Page).ThenBy(l => l.Top).ToList();
                 if (results.Count == 0)
                     return results;
-                var minnValue = results.Min(x => x.Page);
-                var maxnValue = results.Max(x => x.Page);
-                var resultsOrdery = new List<CLS_PDFSearchResult_Info>();
+                var minPage = results.Min(x => x.Page);
+                var maxPage = results.Max(x => x.Page);
+                var resultsOrdered = new List<CLS_PDFSearchResult_Info>();
                 // Pages with no results simply add nothing, so gaps in page numbers are harmless.
-                for (int pagina = minnValue; pagina <= maxnValue; pagina++)
+                for (int pagina = minPage; pagina <= maxPage; pagina++)
                 {
                     foreach (CLS_PDFSearchResult_Info result in results.FindAll(x => x.Page == pagina).OrderByDescending(g => g.Top))
-                        resultsOrdery.Add(result);
+                        resultsOrdered.Add(result);
                 }
-                return resultsOrdery;
+                return resultsOrdered;
             }
             catch (Exception ex)
             {
@@ -948,13 +939,13 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     // of it, at the baseline Top - Height.
                     PdfDocumentPosition startPosition = new PdfDocumentPosition(_result.Page, new PdfPoint(_result.Left - 2, _result.Top - _result.Height));
                     PdfDocumentPosition endPosition = new PdfDocumentPosition(_result.Page, new PdfPoint(_result.Left + _result.Width + 2, _result.Top - _result.Height));
-                    string GetText = DocumentProcessor.GetText(startPosition, endPosition);
-                    GetText = GetText.Replace("\n", "").Replace("\r", "").Replace("@", "");
+                    string text = DocumentProcessor.GetText(startPosition, endPosition);
+                    text = text.Replace("\n", "").Replace("\r", "").Replace("@", "");
                     // A hit survives only if the text in that band has exactly the value's length
                     // after line breaks and '@' are removed. This drops whole-word matches
                     // embedded in longer text; for example, "100.00" inside "1,100.00" reads back
                     // longer.
-                    if (GetText.Length == _result.Value.Length)
+                    if (text.Length == _result.Value.Length)
                         _results.Add(_result);
                 }
                 List<CLS_PDFSearchResult_Info> _iresults = new List<CLS_PDFSearchResult_Info>();
@@ -990,11 +981,11 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         {
                             // In row mode, one hit is kept for each line holding at least two
                             // hits, so one movement line yields one mark position.
-                            List<Tuple<double, int>> validItens = _validResult.GroupBy(x => new Tuple<double, int>(x.Top, x.Page)).Where(g => g.Count() >= 2).Select(g => g.Key).ToList();
-                            if (validItens != null && validItens.Count > 0)
+                            List<Tuple<double, int>> validItems = _validResult.GroupBy(x => new Tuple<double, int>(x.Top, x.Page)).Where(g => g.Count() >= 2).Select(g => g.Key).ToList();
+                            if (validItems != null && validItems.Count > 0)
                             {
                                 _results = new List<CLS_PDFSearchResult_Info>();
-                                foreach (var item2 in validItens)
+                                foreach (var item2 in validItems)
                                 {
                                     var rw = _validResult.FindAll(x => x.Page == item2.Item2 && x.Top == item2.Item1);
                                     _results.Add(rw[0]);
@@ -1022,10 +1013,10 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 if (results != null && results.Count > 0)
                 {
                     results = results.OrderBy(l => l.Page).ThenBy(l => l.Top).ToList();
-                    var minnValue = results.Min(x => x.Page);
-                    var maxnValue = results.Max(x => x.Page);
+                    var minPage = results.Min(x => x.Page);
+                    var maxPage = results.Max(x => x.Page);
 
-                    for (int pagina = minnValue; pagina <= maxnValue; pagina++)
+                    for (int pagina = minPage; pagina <= maxPage; pagina++)
                     {
                         foreach (CLS_PDFSearchResult_Info iResult in results.FindAll(x => x.Page == pagina).OrderByDescending(g => g.Top))
                         {
@@ -1043,7 +1034,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             }
         }
 
-        public void Resolve(DataTable dtReport, DataTable dtConlicts, List<CLS_MarkingConfiguration_Info> ListMarkingConfigurationInfo, CLS_PDFUtility.PDFTypeMarking typeMarking, CLS_PDFUtility.PDFSortType typeSport, string FieldName)
+        public void Resolve(DataTable dtReport, DataTable dtConflicts, List<CLS_MarkingConfiguration_Info> ListMarkingConfigurationInfo, CLS_PDFUtility.PDFTypeMarking typeMarking, CLS_PDFUtility.PDFSortType typeSort, string FieldName)
         {
             try
             {
@@ -1061,7 +1052,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     {
                         // With per-file restart, each statement starts again at 1. Otherwise
                         // numbering continues from the previous file.
-                        if(typeSport == CLS_PDFUtility.PDFSortType.ReiniciarNumeracionPorArchivo)
+                        if(typeSort == CLS_PDFUtility.PDFSortType.ReiniciarNumeracionPorArchivo)
                             NumberOrder = 1;
                         List<CLS_PDFSearchResult_Info> results = PDFSearchResults.FindAll(x => x.ItIsValid && x.File == file);
                         SortResults(results, ref NumberOrder);
@@ -1106,10 +1097,9 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     // SortByColumn sorts on it.
                     if (typeMarking == CLS_PDFUtility.PDFTypeMarking.NumeracionPorValor)
                     {
-                        List<int> iListSelectedConfigs = new List<int>();
                         List<string> uniqueValues = new List<string>();
                         DataTable dtSelected = null;
-                        if (typeSport == CLS_PDFUtility.PDFSortType.Consecutivo)
+                        if (typeSort == CLS_PDFUtility.PDFSortType.Consecutivo)
                         {
                             // Consecutive numbering uses the selected rows. When none are
                             // selected, it falls back to the conflicts table, which must also
@@ -1127,7 +1117,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                             }
                             else
                             {
-                                dtSelected = dtConlicts;
+                                dtSelected = dtConflicts;
                                 foreach (DataRow item in dtSelected.Rows)
                                     if (!uniqueValues.Exists(x => x == Convert.ToString(item[FieldName])))
                                         uniqueValues.Add(Convert.ToString(item[FieldName]));
@@ -1138,11 +1128,9 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                         {
                             // Per-file numbering takes only the rows found in each file. The
                             // numbers for a value restart in every statement.
-                            Dictionary<string, List<string>> dtSelectedByFile = new Dictionary<string, List<string>>();
                             foreach (string file in listFiles)
                             {
                                 List<int> listIdFiles = PDFSearchResults.Where(x => x.ItIsValid && x.File == file).Select(x => x.Id).Distinct().ToList();
-                                List<CLS_PDFSearchResult_Info> results = PDFSearchResults.FindAll(d => d.ItIsValid && d.File == file);
                                 // This relies on at least one valid Id per file, which holds
                                 // because listFiles was built from valid results. An empty IN list
                                 // would not be a valid filter.
@@ -1176,15 +1164,15 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     DataRow[] foundRows = dtSelected.Select(FieldName + "= '" + uniqueValue.Replace("'", "''") + "' AND ENCONTRADO = 1 ");
                     if (foundRows.Length == 0)
                         continue;
-                    DataTable dtResutl = foundRows.CopyToDataTable();
+                    DataTable dtResult = foundRows.CopyToDataTable();
                     // Rows sharing a value are numbered in the order they were found in the PDFs,
                     // so OrdenDeBusqueda must already be filled in by Resolve before this runs.
-                    dtResutl.DefaultView.Sort = "OrdenDeBusqueda ASC";
+                    dtResult.DefaultView.Sort = "OrdenDeBusqueda ASC";
                     // ToTable(true) keeps only distinct rows and applies the sort, so the
                     // numbering below follows OrdenDeBusqueda.
-                    dtResutl = dtResutl.DefaultView.ToTable(true);
+                    dtResult = dtResult.DefaultView.ToTable(true);
                     int Nuevo = 1;
-                    foreach (DataRow row in dtResutl.Rows)
+                    foreach (DataRow row in dtResult.Rows)
                     {
                         int NoRow = Convert.ToInt32(row["No"]);                       
                         // The row is looked up by position as No - 1. This relies on "No" being
@@ -1288,15 +1276,13 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     {
                         try
                         {
-                            CLS_MarkingConfiguration_Info utilityConfig = ConfigMarkPDF.Find(x => x.Id == (item.Id));
+                            CLS_MarkingConfiguration_Info utilityConfig = ConfigMarkPDF.Find(x => x.Id == item.Id);
                             if (results != null && results.Count > 0)
                             {
-                                // "heightF" holds Top, the baseline of the found text in PDF
-                                // coordinates, and is passed as the Y position.
-                                float heightF = float.Parse(item.Top.ToString());
-                                float leftF = float.Parse(item.Left.ToString());
-                                float widthF = float.Parse(item.Width.ToString());
-                                float heightR = float.Parse(item.Height.ToString());
+                                float topF = (float)item.Top;
+                                float leftF = (float)item.Left;
+                                float widthF = (float)item.Width;
+                                float heightF = (float)item.Height;
                                 DevExpress.Pdf.PdfPage page = pdfProcessor.Document.Pages[item.Page - 1];
                                 CallBack.FireEvent(new CLS_BackgroundResponseInfo() { StepCustom = "SHOWSPLASH", MssgDet = string.Format("Escribiendo Marcas: {0} de {1}", index, results.Count) });
                                 using (DevExpress.Pdf.PdfGraphics graphics = pdfProcessor.CreateGraphics())
@@ -1304,13 +1290,13 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                     // The row highlight is drawn only when either a fill colour or
                                     // a line colour is set.
                                     if (utilityConfig.Row != null && ( utilityConfig.Row.BackgroundColor != 0 || utilityConfig.Row.ColorLine != 0) )
-                                        DrawRow(graphics, page, utilityConfig.Row, leftF, heightF, widthF, heightR);                                    
+                                        DrawRow(graphics, page, utilityConfig.Row, leftF, topF, widthF, heightF);                                    
                                     if (utilityConfig.Mark != null)
                                     {
                                         // The template's X position overrides the mark configuration
                                         // and is used by the PDF-position placement.
                                         utilityConfig.Mark.LeftPositionPDF = PositionX;
-                                        DrawString(graphics, page, utilityConfig.Mark, utilityConfig.Text, leftF, heightF, widthF, heightR);
+                                        DrawString(graphics, page, utilityConfig.Mark, utilityConfig.Text, leftF, topF, widthF, heightF);
                                     }
                                     // Drawing at 72 DPI makes graphics units equal to PDF points,
                                     // matching the search coordinates.
@@ -1363,7 +1349,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     // PDF coordinates grow upward while graphics coordinates grow downward, so Y
                     // is flipped against the crop box height. For example, with height 792 and Top
                     // 700, y = 92.
-                    r = new RectangleF(new PointF(50, (float)Page.CropBox.Height - (float)PositionY), new SizeF((float)iAncho, Height));
+                    r = new RectangleF(new PointF(50, (float)Page.CropBox.Height - PositionY), new SizeF((float)iAncho, Height));
                     Graphics.FillRectangle(brsFill, r);
                 }
                 switch (RowStyle.TextStyle)
@@ -1381,7 +1367,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                     case FontStyle.Underline:
                         SolidBrush brsLine = new SolidBrush(Color.FromArgb(RowStyle.ColorLine));
                         PositionY = PositionY - Height;
-                        r = new RectangleF(new PointF(50, (float)Page.CropBox.Height - (float)PositionY), new SizeF((float)iAncho, 1));
+                        r = new RectangleF(new PointF(50, (float)Page.CropBox.Height - PositionY), new SizeF((float)iAncho, 1));
                         Graphics.FillRectangle(brsLine, r);
                         break;
                     default:
@@ -1399,7 +1385,7 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
             try
             {
                 PointF point = new PointF();
-                System.Drawing.Font sFont = new System.Drawing.Font(MarkStyle.TextFont, (float)MarkStyle.TextSize, MarkStyle.TextStyle, GraphicsUnit.Pixel);
+                System.Drawing.Font sFont = new System.Drawing.Font(MarkStyle.TextFont, MarkStyle.TextSize, MarkStyle.TextStyle, GraphicsUnit.Pixel);
                 if(MarkStyle.isRow)
                 {
                     PositionX = 50;
@@ -1409,24 +1395,24 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 {
                     case CLS_PDFUtility.Posicion.Arriba:
                         var _top = PositionY + Height;
-                        point = new PointF(PositionX, (float)Page.CropBox.Height - (float)_top);
+                        point = new PointF(PositionX, (float)Page.CropBox.Height - _top);
                         break;
                     case CLS_PDFUtility.Posicion.Izquierda:
                         var size = System.Windows.Forms.TextRenderer.MeasureText(Text, sFont);
                         // For left placement, the mark is shifted left by its measured width so
                         // that it ends where the found text starts.
-                        point = new PointF((float)PositionX - size.Width, (float)Page.CropBox.Height - (float)PositionY);
+                        point = new PointF(PositionX - size.Width, (float)Page.CropBox.Height - PositionY);
                         break;
                     case CLS_PDFUtility.Posicion.Derecha:
-                        point = new PointF((float)PositionX + Width, (float)Page.CropBox.Height - (float)PositionY);
+                        point = new PointF(PositionX + Width, (float)Page.CropBox.Height - PositionY);
                         break;
                     case CLS_PDFUtility.Posicion.Abajo:
                         var top = PositionY - Height;
-                        point = new PointF((float)PositionX, (float)Page.CropBox.Height - (float)top);
+                        point = new PointF(PositionX, (float)Page.CropBox.Height - top);
                         break;
                     case CLS_PDFUtility.Posicion.PosicionPDF:
                         // This places the mark at the configured X on the line of the found text.
-                        point = new PointF((float)MarkStyle.LeftPositionPDF, (float)Page.CropBox.Height - (float)PositionY);
+                        point = new PointF(MarkStyle.LeftPositionPDF, (float)Page.CropBox.Height - PositionY);
                         break;
                     default:
                         break;
