@@ -86,7 +86,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M1_ConvertDataSetNumbersTheReportAndKeepsTheRelation()
+        public void ConvertDataSetNumbersTheReportAndKeepsTheRelation()
         {
             DataSet ds = new DataSet();
             DataTable movimientos = ds.Tables.Add("Movimientos");
@@ -108,7 +108,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M2_ConvertDataTableAddsSelectionAndNumbers()
+        public void ConvertDataTableAddsSelectionAndNumbers()
         {
             DataTable result = marking.ConvertData(Movements(false, "2023-03-05", 1500m, "2023-03-06", 20m));
 
@@ -119,7 +119,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M3_LoadTemplatesListsTheTemplateNamesOrNoneWithoutTheFile()
+        public void LoadTemplatesListsTheTemplateNamesOrNoneWithoutTheFile()
         {
             Assert.Equal(new[] { Template }, marking.LoadTemplates());
             string shipped = CLS_PDFUtility.FileNameConfigTemplate;
@@ -136,7 +136,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M4_LoadMarkingConfigReadsEachStyleWithItsImage()
+        public void LoadMarkingConfigReadsEachStyleWithItsImage()
         {
             DataTable dt = marking.LoadMarkingConfig();
 
@@ -145,7 +145,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M5_LoadFilesFindsEachMonthsStatementInContaNet()
+        public void LoadFilesFindsEachMonthsStatementInContaNet()
         {
             string file = Register(3, Write(new[] { Row("05/03/2023", "1,500.00") }));
 
@@ -156,7 +156,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M5_LoadFilesWithoutAContaNetConnectionGivesBlankFiles()
+        public void LoadFilesWithoutAContaNetConnectionGivesBlankFiles()
         {
             AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = Path.Combine(Folder, "sin-contanet.config") };
             File.WriteAllText(setup.ConfigurationFile, "<configuration />");
@@ -173,7 +173,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M6_StartConfigurationReportsItsStepsAndAMissingStatement()
+        public void StartConfigurationReportsItsStepsAndAMissingStatement()
         {
             Register(3, Write(new[] { Row("05/03/2023", "1,500.00") }));
 
@@ -186,7 +186,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M7_GetEstadosCuentaExcelGivesOneFileRowPerAccount()
+        public void GetEstadosCuentaExcelGivesOneFileRowPerAccount()
         {
             DataTable report = Movements(false, "2023-03-05", 1500m, "2023-03-06", 20m);
             report.Rows.Add("999", DateTime.Parse("2023-03-07"), 5m);
@@ -198,7 +198,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M8_ConvertTextToReencodesOrGivesBlank()
+        public void ConvertTextToReencodesOrGivesBlank()
         {
             Assert.Equal("Depósito", marking.ConvertTextTo("Depósito", "utf-8", "ISO-8859-1"));
             Assert.Equal("Dep?sito", marking.ConvertTextTo("Depósito", "utf-8", "us-ascii"));
@@ -207,7 +207,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M9_FindSearchesTheSelectedMovementsUpToTheLastPage()
+        public void FindSearchesTheSelectedMovementsUpToTheLastPage()
         {
             Register(3, Write(new[] { Row("05/03/2023", "1,500.00"), Row("06/03/2023", "20.00") }, new[] { Row("07/03/2023", "30.00") }));
             DataTable dtReport = Configure(Movements(false, "2023-03-05", 1500m, "2023-03-06", 20m, "2023-03-07", 30m));
@@ -221,7 +221,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M10_FindBySpreadsheetColumnSearchesEachAccountsStatement()
+        public void FindBySpreadsheetColumnSearchesEachAccountsStatement()
         {
             string file = Write(new[] { Row("05/03/2023", "1,500.00"), Row("06/03/2023", "20.00") });
             DataTable dtReport = marking.ConvertData(Movements(false, "2023-03-05", 1500m, "2023-03-06", 20m));
@@ -238,7 +238,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M11_FindDataTableSearchesOneStatementAndHandsOnDuplicates()
+        public void FindDataTableSearchesOneStatementAndHandsOnDuplicates()
         {
             string file = Write(new[] { Row("05/03/2023", "1,500.00"), Row("06/03/2023", "20.00"), Row("06/03/2023", "20.00") });
             DataTable dt = marking.ConvertData(Movements(false, "2023-03-05", 1500m, "2023-03-06", 20m));
@@ -282,7 +282,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         [InlineData(CLS_PDFUtility.PDFTypeMarking.MarcaDefault, CLS_PDFUtility.PDFSortType.Consecutivo, "X1|X2|X3|X4")]
         [InlineData(CLS_PDFUtility.PDFTypeMarking.NumeracionPorValor, CLS_PDFUtility.PDFSortType.Consecutivo, "20 1|1500 1|1500 2|1500 3")]
         [InlineData(CLS_PDFUtility.PDFTypeMarking.NumeracionPorValor, CLS_PDFUtility.PDFSortType.ReiniciarNumeracionPorArchivo, "20 1|1500 1|1500 2|1500 1")]
-        public void M12_ResolveMarksEachFoundMovement(CLS_PDFUtility.PDFTypeMarking typeMarking, CLS_PDFUtility.PDFSortType sortType, string marks)
+        public void ResolveMarksEachFoundMovement(CLS_PDFUtility.PDFTypeMarking typeMarking, CLS_PDFUtility.PDFSortType sortType, string marks)
         {
             DataTable dtReport = FindInTwoStatements();
             List<CLS_MarkingConfiguration_Info> configs = Configs(dtReport);
@@ -296,7 +296,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M13_MarkPDFWritesAMarkedCopyOfEachStatementInTheFolder()
+        public void MarkPDFWritesAMarkedCopyOfEachStatementInTheFolder()
         {
             DataTable dtReport = FindInTwoStatements();
             List<CLS_MarkingConfiguration_Info> configs = Configs(dtReport);
@@ -314,7 +314,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void M14_MarkPDFMarksOneStatement()
+        public void MarkPDFMarksOneStatement()
         {
             DataTable dtReport = FindInTwoStatements();
             List<CLS_MarkingConfiguration_Info> configs = Configs(dtReport, 3);

@@ -22,7 +22,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void P1_SearchDataFindsEachRowFillsTheTableAndCachesPositions()
+        public void SearchDataFindsEachRowFillsTheTableAndCachesPositions()
         {
             string file = Write(new[] { Row("05/03/2023", "1,500.00"), Row("06/03/2023", "250.75") }, new[] { Row("07/03/2023", "99.00") });
             DataTable dt = processor.SearchData(processor.CallBack, Movements(true, "2023-03-05", 1500m, "2023-03-07", 99m), Fields(), "Importe", false, file);
@@ -60,7 +60,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void P2_FindDataTableNumbersReadingOrderWhenEveryRowMatchedOnce()
+        public void FindDataTableNumbersReadingOrderWhenEveryRowMatchedOnce()
         {
             string file = Write(new[] { Row("01/03/2023", "10.00"), Row("02/03/2023", "20.00") }, new[] { Row("03/03/2023", "30.00") });
             processor.FindDataTable(Movements(true, "2023-03-03", 30m, "2023-03-01", 10m, "2023-03-02", 20m), Fields(), "Importe", false, file);
@@ -101,7 +101,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void P3_MarkPDFDrawsEachResultAndKeepsThePagesFromTheFirstToTheLastMark()
+        public void MarkPDFDrawsEachResultAndKeepsThePagesFromTheFirstToTheLastMark()
         {
             string file = Write(new[] { Row("01/03/2023", "1.00") }, new[] { Row("02/03/2023", "20.00") }, new[] { Row("03/03/2023", "30.00") }, new[] { Row("04/03/2023", "4.00") });
             string output = Path.Combine(Folder, Path.GetRandomFileName() + ".pdf");
@@ -137,7 +137,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void P4_MarkPDFByTableSkipsABadRowAndMarksTheOthers()
+        public void MarkPDFByTableSkipsABadRowAndMarksTheOthers()
         {
             string file = Write(new[] { Row("01/03/2023", "10.00"), Row("02/03/2023", "20.00"), Row("03/03/2023", "30.00") });
             string output = Path.Combine(Folder, Path.GetRandomFileName() + ".pdf");
@@ -155,7 +155,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void P4_WithoutListFilesEndsInAnErrorEvent()
+        public void WithoutListFilesEndsInAnErrorEvent()
         {
             string file = Write(new[] { Row("01/03/2023", "10.00") });
             processor.FindDataTable(Movements(true, "2023-03-01", 10m), Fields(), "Importe", false, file);

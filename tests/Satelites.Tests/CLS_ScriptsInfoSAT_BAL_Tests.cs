@@ -32,7 +32,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void I1_FunctionReadsTheAccountingSystemBalances()
+        public void FunctionReadsTheAccountingSystemBalances()
         {
             AccountingSystem("ctb_i1");
             bal.ExecuteScript_fnt_SaldoInicial_CveCtaContable_InfoSAT_ESALDO("ctb_i1");
@@ -42,7 +42,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void I1_UnknownAccountingSystemReachesTheCallerWithThePrefix()
+        public void UnknownAccountingSystemReachesTheCallerWithThePrefix()
         {
             var ex = Assert.Throws<Exception>(() => bal.ExecuteScript_fnt_SaldoInicial_CveCtaContable_InfoSAT_ESALDO("no_existe"));
             Assert.StartsWith("CLS_ScriptsInfoSAT_BAL.ExecuteScript_fnt_SaldoInicial_CveCtaContable_ESALDO: ", ex.Message);
@@ -50,7 +50,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void I2_IndexExistsAndASecondCallDoesNotFail()
+        public void IndexExistsAndASecondCallDoesNotFail()
         {
             Sql("DROP INDEX IF EXISTS IX_Poliza_CveCtaContable_NumReferencia");
             bal.Execute_createIndex_Poliza_CveCtaContableNumReferencia();
@@ -60,7 +60,7 @@ namespace LORVAVEX.MINETRA.Satelites.Tests
         }
 
         [Fact]
-        public void I3_GeneraEdosCtaWritesRunningBalances()
+        public void GeneraEdosCtaWritesRunningBalances()
         {
             AccountingSystem("ctb_i3");
             bal.ExecuteScript_fnt_SaldoInicial_CveCtaContable_InfoSAT_ESALDO("ctb_i3");
