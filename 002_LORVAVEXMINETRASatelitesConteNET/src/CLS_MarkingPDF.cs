@@ -388,7 +388,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                 CallBack.FireEvent(new CLS_BackgroundResponseInfo() { StepCustom = "SHOWSPLASH", MssgGral = "Por favor, espere un momento..." });
                 string Message = "Busqueda finalizada.";
                 PDFSearchResults = new List<CLS_PDFSearchResult_Info>();
-                int rowsFind = 0;
                 int duplicates = 0;
                 dtDuplicates = dtReport.Clone();
                 int no = 0;
@@ -414,7 +413,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                                 dtResult, Template.Fields.FindAll(x => x.Selected),
                                                 Template.Encoding,
                                                 keyFieldName, isRow, filePath);
-                            rowsFind += listResult.Count;
                             PDFSearchResults.AddRange(listResult);                            
                             no++;
                         }

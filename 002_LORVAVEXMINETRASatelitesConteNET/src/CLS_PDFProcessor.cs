@@ -800,7 +800,6 @@ namespace LORVAVEX.MINETRA.Satelites.ConteNET.ContaNetCore.BusinessLayer.PDFUtil
                                     // member names. A bad value makes Enum.Parse throw, and only
                                     // that row is skipped.
                                     PDFBrandPlace whereToLook = (PDFBrandPlace)Enum.Parse(typeof(PDFBrandPlace), row["LugarMarca"].ToString());
-                                    var placeMarkResult = row["LugarMarca"].ToString();
 
                                     if (whereToLook == PDFBrandPlace.Fila)
                                     {
