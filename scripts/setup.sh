@@ -18,11 +18,13 @@ fi
 
 PGBIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)
 pg() { runuser -u postgres -- "$PGBIN/$@"; }
-if ! pg pg_ctl -D "$PGDATA" status >/dev/null 2>&1; then
+if ! "$PGBIN/pg_isready" -q -h 127.0.0.1 -p "$PGPORT"; then
     if [ ! -f "$PGDATA/PG_VERSION" ]; then
         mkdir -p "$PGDATA" && chown postgres "$PGDATA"
         pg initdb -D "$PGDATA" -A trust -U postgres >/dev/null
     fi
+    # A cluster left in /tmp by an ended session keeps its postmaster.pid, whose PID may now be another process's.
+    rm -f "$PGDATA/postmaster.pid"
     pg pg_ctl -D "$PGDATA" -l "$PGDATA/server.log" -w \
         -o "-p $PGPORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
 fi
